@@ -1,0 +1,17 @@
+using CancelJoiningLobby.Controllers;
+using HarmonyLib;
+using RLobby = global::Steamworks.Data.Lobby;
+
+namespace CancelJoiningLobby.Patches;
+
+[HarmonyPatch(typeof(LobbySlot), nameof(LobbySlot.JoinLobbyAfterVerifying))]
+internal static class JoinLobbyAfterVerifyingPatch
+{
+    /// <summary>
+    /// Hands the lobby to the controller before the game's verified join runs.
+    /// </summary>
+    private static void Prefix(RLobby lobby)
+    {
+        ConnectionCancellationController.CaptureJoinAttempt(lobby);
+    }
+}

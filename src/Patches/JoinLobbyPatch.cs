@@ -1,0 +1,17 @@
+using CancelJoiningLobby.Controllers;
+using HarmonyLib;
+using RLobby = global::Steamworks.Data.Lobby;
+
+namespace CancelJoiningLobby.Patches;
+
+[HarmonyPatch(typeof(GameNetworkManager), nameof(GameNetworkManager.JoinLobby))]
+internal static class JoinLobbyPatch
+{
+    /// <summary>
+    /// Runs after other prefixes. Returning false skips the game's JoinLobby when the controller
+    /// takes the join over.
+    /// </summary>
+    [HarmonyPriority(Priority.Last)]
+    private static bool Prefix(GameNetworkManager __instance, RLobby lobby) =>
+        !ConnectionCancellationController.InterceptSteamLobbyJoin(__instance, lobby);
+}
