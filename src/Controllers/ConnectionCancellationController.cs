@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.Threading.Tasks;
+using GameNetcodeStuff;
 using HarmonyLib;
 using Steamworks;
 using Steamworks.Data;
@@ -61,6 +62,17 @@ internal static class ConnectionCancellationController
     private static bool _menuAudioStateCaptured;
 
     internal static bool ShouldSuppressMenuNotification => _suppressMenuNotification;
+
+    /// <summary>
+    /// Cancel is offered only while a tracked, not-yet-cancelling attempt is in one of the four
+    /// join stages.
+    /// </summary>
+    internal static bool IsCancellationAvailable =>
+        _joinAttemptTracked && !_cancellationInProgress &&
+        (_joinStage == JoinStage.LobbyRefresh ||
+         _joinStage == JoinStage.SteamLobbyJoin ||
+         _joinStage == JoinStage.NetworkConnecting ||
+         _joinStage == JoinStage.JoiningServer);
 
     /// <summary>
     /// Every reflected member is required. If any one is missing this returns false and reports
@@ -213,10 +225,17 @@ internal static class ConnectionCancellationController
         }
 
         // A replacement join must restore the original MainMenu, not an
-        // intermediate loading state from the previous attempt.
-        ClearJoinAttempt();
+        // intermediate loading state from the previous attempt, so that attempt's capture is kept.
+        if (_joinAttemptTracked && _joinMenuManager == menuManager)
+        {
+            StopTrackingJoinNetwork();
+        }
+        else
+        {
+            ClearJoinAttempt();
+            CaptureMenuState(menuManager!);
+        }
 
-        CaptureMenuState(menuManager!);
         _activeJoinLobby = lobby;
         // Ids start at 1 and ClearTrackedJoinState resets the active id to 0. A cleared attempt
         // therefore never matches an id held by a running Steam request.
@@ -261,13 +280,7 @@ internal static class ConnectionCancellationController
         if (!CancelButtonController.IsInitializedOwner(menuManager))
             return;
 
-        // Cancel is offered only while a tracked, not-yet-cancelling attempt is in one of the four
-        // join stages.
-        if (!_joinAttemptTracked || _cancellationInProgress ||
-            (_joinStage != JoinStage.LobbyRefresh &&
-             _joinStage != JoinStage.SteamLobbyJoin &&
-             _joinStage != JoinStage.NetworkConnecting &&
-             _joinStage != JoinStage.JoiningServer))
+        if (!IsCancellationAvailable)
         {
             CancelButtonController.SetCancellationAvailable(false);
             return;
@@ -751,6 +764,21 @@ internal static class ConnectionCancellationController
         }
 
         Plugin.Log.LogInfo("[CancelJoiningLobby] Skipped round callback setup while cancellation was shutting the client down.");
+        return false;
+    }
+
+    /// <summary>
+    /// Returning false skips the local player's setup while a cancellation after server approval
+    /// is shutting the client down, so a cancelled join does not finish spawning the local player.
+    /// </summary>
+    internal static bool ShouldRunLocalPlayerSetup(PlayerControllerB playerController)
+    {
+        if (!_cancellationInProgress || !_postApprovalCancellation)
+        {
+            return true;
+        }
+
+        Plugin.Log.LogInfo("[CancelJoiningLobby] Skipped local player setup while cancellation was shutting the client down.");
         return false;
     }
 
