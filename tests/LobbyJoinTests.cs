@@ -16,8 +16,8 @@ public sealed class LobbyJoinTests : HostSession
 
         Assert.Contains("Cancelled while getting server information; restored the previous menu.", logged);
         Assert.Contains("[Game] Server list reloaded.", logged);
-        Assert.Contains(MenuAsBefore, Run("lobbydata"));
         Assert.DoesNotContain("[Game]", LogOf("lobbydata", "frame 1000"));
+        Assert.Contains(MenuAsBefore, Host.State());
     }
 
     [Fact]

@@ -5,13 +5,14 @@ using UnityEngine;
 namespace BepInEx
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class BepInPlugin(string GUID, string Name, string Version) : Attribute
+    public sealed class BepInPlugin : Attribute
     {
-        public string GUID { get; } = GUID;
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.Name = Name;
+        }
 
-        public string Name { get; } = Name;
-
-        public Version Version { get; } = new(Version);
+        public string Name { get; }
     }
 
     /// <summary>
@@ -36,15 +37,13 @@ namespace BepInEx.Logging
     /// </summary>
     public sealed class ManualLogSource(string sourceName)
     {
-        public string SourceName { get; } = sourceName;
-
         public void LogInfo(object data) => Write("Info", data);
 
         public void LogWarning(object data) => Write("Warning", data);
 
         public void LogError(object data) => Write("Error", data);
 
-        private void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
+        private void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{sourceName}] {data}");
     }
 }
 

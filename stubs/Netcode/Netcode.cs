@@ -23,8 +23,6 @@ public sealed class NetworkManager : MonoBehaviour
 
     public bool IsListening { get; private set; }
 
-    public bool IsConnectedClient { get; internal set; }
-
     public ulong LocalClientId { get; internal set; }
 
     public bool StartClient()
@@ -71,7 +69,7 @@ public sealed class NetworkManager : MonoBehaviour
     {
         _shutdownRequestedFrame = -1;
         bool wasServer = IsServer;
-        IsClient = IsServer = IsListening = IsConnectedClient = false;
+        IsClient = IsServer = IsListening = false;
         LocalClientId = 0;
         Debug.Log("[Netcode] Client stopped.");
         OnClientStopped?.Invoke(wasServer);
@@ -97,7 +95,6 @@ internal sealed class ConnectionApprovedMessage
         }
 
         networkManager.LocalClientId = OwnerClientId;
-        networkManager.IsConnectedClient = true;
         Debug.Log($"[Netcode] Connection approved; local client id {OwnerClientId}.");
     }
 }

@@ -67,7 +67,6 @@ namespace Steamworks.Data
     public enum RoomEnter
     {
         Success = 1,
-        DoesntExist = 2,
         Error = 5,
     }
 

@@ -3,7 +3,6 @@ namespace UnityEngine.InputSystem;
 
 public enum InputActionType
 {
-    Value,
     Button,
 }
 
@@ -69,17 +68,11 @@ public sealed class InputAction : IDisposable
 
     public InputAction(string? name = null, InputActionType type = default, string? binding = null)
     {
-        this.name = name;
-        this.type = type;
         _binding = binding;
         InputState.Actions.Add(this);
     }
 
     public event Action<CallbackContext>? performed;
-
-    public string? name { get; }
-
-    public InputActionType type { get; }
 
     public bool enabled { get; private set; }
 
@@ -98,13 +91,12 @@ public sealed class InputAction : IDisposable
         ButtonControl? control = _binding == "<Keyboard>/escape" ? Keyboard.current?.escapeKey : null;
         if (enabled && control is { wasPressedThisFrame: true })
         {
-            performed?.Invoke(new CallbackContext(this));
+            performed?.Invoke(new CallbackContext());
         }
     }
 
-    public readonly struct CallbackContext(InputAction action)
+    public readonly struct CallbackContext
     {
-        public InputAction action { get; } = action;
     }
 }
 

@@ -4,7 +4,6 @@ namespace UnityEngine.SceneManagement
     public enum LoadSceneMode
     {
         Single,
-        Additive,
     }
 
     public readonly record struct Scene(string name);

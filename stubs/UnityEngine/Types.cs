@@ -80,8 +80,6 @@ public readonly record struct Color(float r, float g, float b, float a)
 public enum RenderMode
 {
     ScreenSpaceOverlay,
-    ScreenSpaceCamera,
-    WorldSpace,
 }
 
 public sealed class Canvas : Behaviour

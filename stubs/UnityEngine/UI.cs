@@ -22,12 +22,10 @@ namespace TMPro
     public enum FontStyles
     {
         Normal = 0,
-        Bold = 1,
     }
 
     public enum TextAlignmentOptions
     {
-        Left = 513,
         Center = 514,
     }
 
