@@ -19,6 +19,7 @@ public static class Engine
     private static readonly List<Object> PendingDestroys = new();
     private static readonly List<Coroutine> Coroutines = new();
     private static readonly MainThreadContext Context = new();
+    private static readonly Dictionary<(Type Type, string Message), MethodInfo?> MessageMethods = new();
 
     /// <summary>
     /// Starts the engine anew on this thread: no objects, scenes, input or queued work.
@@ -40,6 +41,7 @@ public static class Engine
 
     public static void RunFrame()
     {
+        // Set again each frame: a test runner may install its own context after Start.
         SynchronizationContext.SetSynchronizationContext(Context);
         Time.frameCount++;
         SceneManager.LoadPendingScene();
@@ -91,14 +93,19 @@ public static class Engine
             .FirstOrDefault(component => component is not Behaviour behaviour || behaviour.enabled);
 
     /// <summary>
-    /// Calls a message method by name, as Unity does, and logs what it throws.
+    /// Calls a message method by name, as Unity does, and logs what it throws. Each type's
+    /// message methods are looked up once.
     /// </summary>
     internal static void SendMessage(MonoBehaviour behaviour, string message)
     {
-        MethodInfo? method = null;
-        for (Type? type = behaviour.GetType(); type != null && method == null; type = type.BaseType)
+        if (!MessageMethods.TryGetValue((behaviour.GetType(), message), out MethodInfo? method))
         {
-            method = type.GetMethod(message, MessageFlags, Type.EmptyTypes);
+            for (Type? type = behaviour.GetType(); type != null && method == null; type = type.BaseType)
+            {
+                method = type.GetMethod(message, MessageFlags, Type.EmptyTypes);
+            }
+
+            MessageMethods[(behaviour.GetType(), message)] = method;
         }
 
         try
