@@ -57,7 +57,7 @@ public sealed class LobbyJoinTests : HostSession
         string state = Run("join 7", "frame 300");
 
         Assert.Contains("[Game] Timed out waiting for the lobby's data.", Log);
-        Assert.Contains("loading=off cancel=hidden buttons=on servers=off notification=\"Error! Could not get the lobby data. Are you offline?\"", state);
+        Assert.Contains("loading=off cancel=hidden buttons=on servers=off notification=\"Could not get the lobby's data.\"", state);
         Assert.DoesNotContain("Cancel requested", LogOf("escape"));
     }
 

@@ -41,12 +41,12 @@ public sealed class MenuManager : MonoBehaviour
         menuButtons.SetActive(true);
         if (result != RoomEnter.Success)
         {
-            DisplayMenuNotification(overrideMessage == "" ? $"Error joining the lobby: {result}." : overrideMessage, "[ Back ]");
+            DisplayMenuNotification(overrideMessage == "" ? $"Error joining the lobby: {result}." : overrideMessage);
         }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DisplayMenuNotification(string notificationText, string buttonText)
+    public void DisplayMenuNotification(string notificationText)
     {
         menuNotificationText = notificationText;
         Debug.Log($"[Game] Notification: {notificationText}");
@@ -110,6 +110,6 @@ public sealed class LobbySlot : MonoBehaviour
         GameNetworkManager.Instance!.waitingForLobbyDataRefresh = false;
         SteamMatchmaking.OnLobbyDataChanged -= OnLobbyDataRefresh;
         Debug.Log("[Game] Timed out waiting for the lobby's data.");
-        UnityEngine.Object.FindObjectOfType<MenuManager>()?.SetLoadingScreen(false, RoomEnter.Error, "Error! Could not get the lobby data. Are you offline?");
+        UnityEngine.Object.FindObjectOfType<MenuManager>()?.SetLoadingScreen(false, RoomEnter.Error, "Could not get the lobby's data.");
     }
 }
