@@ -57,17 +57,11 @@ public struct Rect
 
     public float height { get; }
 
-    public float xMin => x;
-
     public float yMin => y;
-
-    public float xMax => x + width;
-
-    public float yMax => y + height;
 
     public Vector2 center => new(x + width / 2f, y + height / 2f);
 
-    public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
+    public bool Contains(Vector2 point) => point.x >= x && point.x < x + width && point.y >= y && point.y < y + height;
 }
 
 public readonly record struct Color(float r, float g, float b, float a)
