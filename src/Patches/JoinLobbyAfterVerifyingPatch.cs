@@ -1,6 +1,6 @@
 using CancelJoiningLobby.Controllers;
 using HarmonyLib;
-using RLobby = global::Steamworks.Data.Lobby;
+using Steamworks.Data;
 
 namespace CancelJoiningLobby.Patches;
 
@@ -10,7 +10,7 @@ internal static class JoinLobbyAfterVerifyingPatch
     /// <summary>
     /// Hands the lobby to the controller before the game's verified join runs.
     /// </summary>
-    private static void Prefix(RLobby lobby)
+    private static void Prefix(Lobby lobby)
     {
         ConnectionCancellationController.CaptureJoinAttempt(lobby);
     }

@@ -1,6 +1,6 @@
 using CancelJoiningLobby.Controllers;
 using HarmonyLib;
-using RLobby = global::Steamworks.Data.Lobby;
+using Steamworks.Data;
 
 namespace CancelJoiningLobby.Patches;
 
@@ -12,6 +12,6 @@ internal static class JoinLobbyPatch
     /// takes the join over.
     /// </summary>
     [HarmonyPriority(Priority.Last)]
-    private static bool Prefix(GameNetworkManager __instance, RLobby lobby) =>
+    private static bool Prefix(GameNetworkManager __instance, Lobby lobby) =>
         !ConnectionCancellationController.InterceptSteamLobbyJoin(__instance, lobby);
 }
