@@ -92,7 +92,7 @@ internal static class ConnectionCancellationController
                 .GetProperty("currentLobby", InstancePublic)
                 ?.GetSetMethod(true);
             _timeOutLobbyRefreshCoroutineField = typeof(LobbySlot)
-                .GetField("timeOutLobbyRefreshCoroutine", BindingFlags.NonPublic | BindingFlags.Static);
+                .GetField("timeOutLobbyRefreshCoroutine", StaticNonPublic);
         }
         catch (Exception ex)
         {
