@@ -13,7 +13,7 @@ internal static class CancelButtonController
     private const string ButtonText = "[ Cancel ]";
 
     private static GameObject? _cancelButtonObject;
-    private static RectTransform? _cancelRectTransform;
+    private static RectTransform? _buttonRectTransform;
     private static TextMeshProUGUI? _cancelText;
     private static Image? _hoverImage;
     private static CancelButtonInputHandler? _inputHandler;
@@ -42,7 +42,7 @@ internal static class CancelButtonController
         // objects as null, so a destroyed piece forces a rebuild.
         if (_initializedOwner == menuManager.loadingScreen &&
             _cancelButtonObject != null &&
-            _cancelRectTransform != null &&
+            _buttonRectTransform != null &&
             _cancelText != null &&
             _hoverImage != null &&
             _inputHandler != null &&
@@ -143,7 +143,7 @@ internal static class CancelButtonController
         buttonObject.SetActive(false);
 
         _cancelButtonObject = buttonObject;
-        _cancelRectTransform = buttonRectTransform;
+        _buttonRectTransform = buttonRectTransform;
         _cancelText = cancelText;
         _hoverImage = buttonBackground;
         _inputHandler = inputHandler;
@@ -246,7 +246,7 @@ internal static class CancelButtonController
             !_initializedOwner.activeInHierarchy ||
             _initializedMenuManager == null ||
             _initializedMenuManager.loadingText == null ||
-            _cancelRectTransform == null)
+            _buttonRectTransform == null)
         {
             return false;
         }
@@ -266,14 +266,14 @@ internal static class CancelButtonController
                 targetCenterY,
                 0f));
 
-        _cancelRectTransform.position = targetWorldPosition;
+        _buttonRectTransform.position = targetWorldPosition;
         return true;
     }
 
     private static void ClearCachedReferences()
     {
         _cancelButtonObject = null;
-        _cancelRectTransform = null;
+        _buttonRectTransform = null;
         _cancelText = null;
         _hoverImage = null;
         _inputHandler = null;
